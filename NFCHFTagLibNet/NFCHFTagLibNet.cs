@@ -490,7 +490,7 @@ namespace Obbetia
 			public static extern int NFCHFTagClose();
 
 			[DllImport("NFCHFTagLib.dll")]
-			public static extern int NFCHFTagPolling(int dwTimeout, System.IntPtr fpCallBack, byte byAFI, int dwParam, int dwReserved);
+			public static extern int NFCHFTagPolling(int dwTimeout, IntPtr fpCallBack, byte byAFI, int dwParam, int dwReserved);
 
 			[DllImport("NFCHFTagLib.dll")]
 			public static extern int NFCHFTagStopPolling();
